@@ -7,7 +7,6 @@ using System.Data.SQLite;
 using System.Net;
 using System.IO;
 using System.Xml.Schema;
-using System.Net.Configuration;
 using SMKCOM;
 using ProSimuladorDLL;
 
@@ -31,7 +30,7 @@ namespace DBFuncs
                 log = new LOG();
                 if ((args.Length) > 0)
                 {
-                    log.setLogFile(@"Data\Socrates\DBFunc_" + args[0] + ".log");
+                    log.setLogFile(@"Data/Socrates/DBFunc_" + args[0] + ".log");
                     log.openLogFile(false);
                 }
                 log.writeToLog("Abriendo la conexión con la base de datos...");
@@ -49,7 +48,7 @@ namespace DBFuncs
                         log.writeToLog("Recupero el fichero newSession.xml");
                         String respSel = crearSesion("session_begin");
                         //Escribimos el fichero.
-                        StreamWriter swwswswsws = File.CreateText(@".\Data\Socrates\newSessionResponse.xml");
+                        StreamWriter swwswswsws = File.CreateText(@"./Data/Socrates/newSessionResponse.xml");
                         string newSessionResponseXML = "<?xml version=\"1.0\" encoding=\"utf-8\"?><newSessionResponse><SESSION_ID>" + respSel + "</SESSION_ID></newSessionResponse>";
                         swwswswsws.WriteLine(newSessionResponseXML);
                         swwswswsws.Close();
@@ -278,7 +277,7 @@ namespace DBFuncs
                 {
                     //Recuperamos el serial number
                     XmlDocument doc2 = new XmlDocument();
-                    string fileXML2 = ".\\Data\\Socrates\\actFingerPrint.xml";
+                    string fileXML2 = "./Data/Socrates/actFingerPrint.xml";
                     doc2.Load(fileXML2);
                     XmlNodeList xmldoc2restrictionCondition = doc2.GetElementsByTagName("SERIAL_NUMBER");
                     serialNumber = xmldoc2restrictionCondition.Item(0).InnerText;
@@ -448,11 +447,11 @@ namespace DBFuncs
                 log.writeToLog("[crearSesion] [Begin]");
                 if (tipo == "session_begin")
                 {
-                    path = @".\Data\Socrates\newSession.xml";
+                    path = @"./Data/Socrates/newSession.xml";
                 }
                 else
                 {
-                    path = @".\Data\Socrates\endSession.xml";
+                    path = @"./Data/Socrates/endSession.xml";
                 }
 
                 sr = new StreamReader(path);
@@ -658,7 +657,7 @@ namespace DBFuncs
 
                                     //Realizamos un rename de los ficheros que están asociados a una session
                                     string file = "";
-                                    string pathTemp = @".\Temp";
+                                    string pathTemp = @"./Temp";
                                     string[] paths = Directory.GetFiles(pathTemp);
                                     foreach (string fileNames in paths)
                                     {
@@ -708,7 +707,7 @@ namespace DBFuncs
             string path = "";
             try
             {
-                path = @".\Data\Prosimulador\aulasPSRequest.xml";
+                path = @"./Data/Prosimulador/aulasPSRequest.xml";
                 StreamReader sr = new StreamReader(path);
                 string fileContents = sr.ReadToEnd();
                 sr.Close();
@@ -752,7 +751,7 @@ namespace DBFuncs
 
                     for (var i = 0; i < aulaID.Length; i++)
                     {
-                        string xml = "<?xml version=\"1.0\"?><SESSION_STATUS_REQUEST><ID_SIMULATOR_SERIAL_CODE>" + serialNumber + "</ID_SIMULATOR_SERIAL_CODE><ID_TRANSACTION_TYPE>2</ID_TRANSACTION_TYPE><IDENT_PARTNER>PARTNER_ID_PLACEHOLDER</IDENT_PARTNER><AULA_ID>" + aulaID[i] + "</AULA_ID><STATUS>4</STATUS><NOW>" + String.Format("{0:yyyyMMddHHmm}", fechaTelemetria) + "</NOW></SESSION_STATUS_REQUEST>";
+                        string xml = "<?xml version=\"1.0\"?><SESSION_STATUS_REQUEST><ID_SIMULATOR_SERIAL_CODE>" + serialNumber + "</ID_SIMULATOR_SERIAL_CODE><ID_TRANSACTION_TYPE>2</ID_TRANSACTION_TYPE><IDENT_PARTNER>PARTNER_ID_PLACEHOLDER</IDENT_PARTNER><AULA_ID>" + aulaID[i] + "</AULA_ID><STATUS>4</STATUS><NOW>" + String.Format("{0:yyyyMMddHHmm}", fecha) + "</NOW></SESSION_STATUS_REQUEST>";
 
                         string nextAula = string.Empty;
                         if (i + 1 < aulaID.Length)
@@ -784,7 +783,7 @@ namespace DBFuncs
             string path = "";
             try
             {
-                path = @".\Data\Prosimulador\updateStatusAulaPS.xml";
+                path = @"./Data/Prosimulador/updateStatusAulaPS.xml";
                 StreamReader sr = new StreamReader(path);
                 string fileContents = sr.ReadToEnd();
                 sr.Close();
@@ -831,7 +830,7 @@ namespace DBFuncs
 
                             var fecha = DateTime.Now;
                             var fechaTelemetria = fecha.ToString("yyyy-MM-dd HH:mm:ss");
-                            string xml = "<?xml version=\"1.0\"?><SESSION_STATUS_REQUEST><ID_SIMULATOR_SERIAL_CODE>" + serialNumberList + "</ID_SIMULATOR_SERIAL_CODE><ID_TRANSACTION_TYPE>2</ID_TRANSACTION_TYPE><IDENT_PARTNER>PARTNER_ID_PLACEHOLDER</IDENT_PARTNER><AULA_ID>" + aulaIDList + "</AULA_ID><STATUS>5</STATUS><NOW>" + String.Format("{0:yyyyMMddHHmm}", fechaTelemetria) + "</NOW></SESSION_STATUS_REQUEST>";
+                            string xml = "<?xml version=\"1.0\"?><SESSION_STATUS_REQUEST><ID_SIMULATOR_SERIAL_CODE>" + serialNumberList + "</ID_SIMULATOR_SERIAL_CODE><ID_TRANSACTION_TYPE>2</ID_TRANSACTION_TYPE><IDENT_PARTNER>PARTNER_ID_PLACEHOLDER</IDENT_PARTNER><AULA_ID>" + aulaIDList + "</AULA_ID><STATUS>5</STATUS><NOW>" + String.Format("{0:yyyyMMddHHmm}", fecha) + "</NOW></SESSION_STATUS_REQUEST>";
 
                             log.writeToLog("[001] Cambio el estado del aula " + aulaIDList + "\n" + xml);
                             changeStatus(xml);
@@ -1101,7 +1100,7 @@ namespace DBFuncs
                         xmlNext = xmlOriginalJunction;
                     }
                 }
-                StreamWriter sw = File.CreateText(@".\Data\Prosimulador\nextAulaPSResponse.xml");
+                StreamWriter sw = File.CreateText(@"./Data/Prosimulador/nextAulaPSResponse.xml");
                 if (aulaIDNext != "")
                 {
                     //Recuperar exercice_block del nextAula y construir el xml
@@ -1202,7 +1201,7 @@ namespace DBFuncs
             string path = "";
             try
             {
-                path = @".\Data\Prosimulador\createPSSession.xml";
+                path = @"./Data/Prosimulador/createPSSession.xml";
                 StreamReader sr = new StreamReader(path);
                 string fileContents = sr.ReadToEnd();
                 sr.Close();
@@ -1242,7 +1241,7 @@ namespace DBFuncs
             string path = "";
             try
             {
-                path = @".\Data\Prosimulador\createPSDemo.xml";
+                path = @"./Data/Prosimulador/createPSDemo.xml";
                 StreamReader sr = new StreamReader(path);
                 string fileContents = sr.ReadToEnd();
                 sr.Close();
@@ -1276,7 +1275,7 @@ namespace DBFuncs
             string path = "";
             try
             {
-                path = @".\Data\Prosimulador\writePSSession.xml";
+                path = @"./Data/Prosimulador/writePSSession.xml";
                 StreamReader sr = new StreamReader(path);
                 string fileContents = sr.ReadToEnd();
                 sr.Close();
@@ -1358,7 +1357,7 @@ namespace DBFuncs
             try
             {
                 string endpoint = "http://central-server.example/ws/index.php";
-                string filterXSL = @"Data\Socrates\checkWS.xsl";
+                string filterXSL = @"Data/Socrates/checkWS.xsl";
                 string message = XML.buildSOAPMessage(buildCheckWS(), filterXSL, "utf-8");
                 log.writeToLog("checkWS\n" + message);
                 string SOAPResponse = performSOAPOperation(message, "checkWSSoc", endpoint);
@@ -1382,7 +1381,7 @@ namespace DBFuncs
             string path = "";
             try
             {
-                path = @".\Data\Prosimulador\compSessionPSSocrates.xml";
+                path = @"./Data/Prosimulador/compSessionPSSocrates.xml";
                 StreamReader sr = new StreamReader(path);
                 string fileContents = sr.ReadToEnd();
                 sr.Close();
@@ -1403,7 +1402,7 @@ namespace DBFuncs
                 }
 
                 //Generamos el fichero XML de respuesta
-                XmlTextWriter textWritter = new XmlTextWriter(@".\Data\Prosimulador\responseCompSessionPSSocrates.xml", System.Text.Encoding.UTF8);
+                XmlTextWriter textWritter = new XmlTextWriter(@"./Data/Prosimulador/responseCompSessionPSSocrates.xml", System.Text.Encoding.UTF8);
                 textWritter.Formatting = Formatting.Indented;
                 textWritter.WriteStartDocument();
 
@@ -1434,7 +1433,7 @@ namespace DBFuncs
                 execQuery(sql);
 
                 string path = "";
-                path = @".\Data\Socrates\checkUserActive.xml";
+                path = @"./Data/Socrates/checkUserActive.xml";
                 StreamReader sr = new StreamReader(path);
                 string fileContents = sr.ReadToEnd();
                 sr.Close();
@@ -1488,7 +1487,7 @@ namespace DBFuncs
                 log.writeToLog("strResponse\n" + strResponse);
 
                 //Escribimos el fichero
-                string pathResponse = @".\Data\Socrates\checkActiveUserResponse.xml";
+                string pathResponse = @"./Data/Socrates/checkActiveUserResponse.xml";
                 log.writeToLog("Creo el fichero " + pathResponse + "\n\n" + strResponse);
                 StreamWriter swwswswsws = File.CreateText(pathResponse);
                 swwswswsws.WriteLine(strResponse);
@@ -1519,7 +1518,7 @@ namespace DBFuncs
 
                 //Leemos el fichero xml para recuperar lo que hemos enviado
                 string path = "";
-                path = @".\Data\Socrates\insertUserActive.xml";
+                path = @"./Data/Socrates/insertUserActive.xml";
                 StreamReader sr = new StreamReader(path);
                 string fileContents = sr.ReadToEnd();
                 sr.Close();
@@ -1562,7 +1561,7 @@ namespace DBFuncs
                 execQuery(sqlDelete);
                 string strResponse = "<?xml version=\"1.0\" encoding=\"utf-8\"?><LOGOUT_REQUEST><RETURN_CODE>0</RETURN_CODE><RETURN_MESSAGE>logout realizado correctamente</RETURN_MESSAGE></LOGOUT_REQUEST>";
                 //Escribimos el fichero
-                string pathResponse = @".\Data\Socrates\logoutUserActiveResponse.xml";
+                string pathResponse = @"./Data/Socrates/logoutUserActiveResponse.xml";
                 StreamWriter swwswswsww = File.CreateText(pathResponse);
                 swwswswsww.WriteLine(strResponse);
                 swwswswsww.Close();
@@ -1604,7 +1603,7 @@ namespace DBFuncs
                 execQuery(sql);
                 //Leemos el fichero xml para recuperar lo que hemos enviado
                 string path = "";
-                path = @".\Data\Prosimulador\insertSessionToProsimulador.xml";
+                path = @"./Data/Prosimulador/insertSessionToProsimulador.xml";
                 StreamReader sr = new StreamReader(path);
                 string fileContents = sr.ReadToEnd();
                 sr.Close();
@@ -1638,7 +1637,7 @@ namespace DBFuncs
             try
             {
                 string path = "";
-                path = @".\Data\Prosimulador\deleteSessionToProsimulador.xml";
+                path = @"./Data/Prosimulador/deleteSessionToProsimulador.xml";
                 StreamReader sr = new StreamReader(path);
                 string fileContents = sr.ReadToEnd();
                 sr.Close();
