@@ -8,7 +8,7 @@ namespace DBFuncs.Tests
         public void Dispose() => st.Dispose();
 
         public const string user = "<USER><STUDENT_FINGERPRINT>FP_ALUMNO</STUDENT_FINGERPRINT><ALUMN_BIO>bioA</ALUMN_BIO><ALUMN_CPF>cpfA</ALUMN_CPF><INSTRUCTOR_FINGERPRINT>FP_INSTR</INSTRUCTOR_FINGERPRINT><INSTRUCTOR_BIO>bioI</INSTRUCTOR_BIO><INSTRUCTOR_CPF>cpfI</INSTRUCTOR_CPF></USER>";
-        public const string check = "<R><SERIAL_NUMBER>SN1</SERIAL_NUMBER><HWID>HW1</HWID><SIM_IP>10.0.0.5</SIM_IP><TEST_MODE>0</TEST_MODE></R>";
+        public const string check = "<R><SERIAL_NUMBER>SN1</SERIAL_NUMBER><HWID>HW1</HWID><SIM_IP>127.0.0.1</SIM_IP><TEST_MODE>0</TEST_MODE></R>";
         public const string newSession = "<newSession><SERIAL_NUMBER>SN1</SERIAL_NUMBER><STUDENT_FINGERPRINT></STUDENT_FINGERPRINT><INSTRUCTOR_FINGERPRINT></INSTRUCTOR_FINGERPRINT></newSession>";
 
         public static string endSession(string id) => "<endSession xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"><SESSION_ID xsi:type=\"xsd:string\">" + id + "</SESSION_ID><SERIAL_NUMBER>SN1</SERIAL_NUMBER></endSession>";
@@ -52,7 +52,7 @@ namespace DBFuncs.Tests
             st.run("insertUserActive", user);
             st.run("checkUserActive", check);
             string response = st.read("Data/Socrates/checkActiveUserResponse.xml");
-            Assert.Contains("<SERIAL_NUMBER>SN1</SERIAL_NUMBER><HWID>HW1</HWID><SIM_IP>10.0.0.5</SIM_IP>", response);
+            Assert.Contains("<SERIAL_NUMBER>SN1</SERIAL_NUMBER><HWID>HW1</HWID><SIM_IP>127.0.0.1</SIM_IP>", response);
             Assert.Contains("<STUDENT_FINGERPRINT>FP_ALUMNO</STUDENT_FINGERPRINT><INSTRUCTOR_FINGERPRINT>FP_INSTR</INSTRUCTOR_FINGERPRINT><ALUMN_BIO>bioA</ALUMN_BIO><ALUMN_CPF>cpfA</ALUMN_CPF><INSTRUCTOR_BIO>bioI</INSTRUCTOR_BIO><INSTRUCTOR_CPF>cpfI</INSTRUCTOR_CPF>", response);
         }
 
