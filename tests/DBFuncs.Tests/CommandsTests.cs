@@ -141,6 +141,12 @@ namespace DBFuncs.Tests
             string xml = st.rows("SELECT xml FROM aulasPS WHERE aula_id = 'A2'")[0];
             Assert.Matches("<AULA_ID>A2</AULA_ID><STATUS>4</STATUS><NOW>\\d{12}</NOW>", xml);
             Assert.Equal(aulas("A1", "A2", "A3"), st.rows("SELECT xmlOriginal FROM aulasPS WHERE aula_id = 'A1'")[0]);
+            //Pasado el bloque 9 el siguiente es el 10 y luego el 11, no otra vez el 10
+            for (int i = 3; i <= 11; i++)
+            {
+                st.run("insertAulasPS", aulas("C" + i));
+            }
+            Assert.Equal(new[] { "C10|10", "C11|11" }, st.rows("SELECT aula_id, id_bloque FROM aulasPS WHERE aula_id IN ('C10', 'C11') ORDER BY aula_id"));
         }
 
         [Fact]

@@ -729,7 +729,7 @@ namespace DBFuncs
                     //Utilizamos un identificador del bloque (no tiene relación con el bloqueBegin/End de Prosimulador)
                     //Necesario porque es posible que haya un bloque y posteriormente otro bloque con el mismo explode_block.
                     //Primero recuperamos el máximo valor de idBloque guardado en base de datos y lo incrementamos en una unidad.
-                    string sql = "SELECT max(id_bloque) FROM aulasPS";
+                    string sql = "SELECT max(CAST(id_bloque AS INTEGER)) FROM aulasPS";
                     log.writeToLog("id_bloque: " + sql);
                     SQLiteCommand myCommand = new SQLiteCommand(sql, dbConn);
                     string respSQLite = myCommand.ExecuteScalar().ToString();
