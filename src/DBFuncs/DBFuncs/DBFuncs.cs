@@ -48,10 +48,10 @@ namespace DBFuncs
                         log.writeToLog("Recupero el fichero newSession.xml");
                         String respSel = crearSesion("session_begin");
                         //Escribimos el fichero.
-                        StreamWriter swwswswsws = File.CreateText(@"./Data/Socrates/newSessionResponse.xml");
+                        StreamWriter sw = File.CreateText(@"./Data/Socrates/newSessionResponse.xml");
                         string newSessionResponseXML = "<?xml version=\"1.0\" encoding=\"utf-8\"?><newSessionResponse><SESSION_ID>" + respSel + "</SESSION_ID></newSessionResponse>";
-                        swwswswsws.WriteLine(newSessionResponseXML);
-                        swwswswsws.Close();
+                        sw.WriteLine(newSessionResponseXML);
+                        sw.Close();
                         break;
                     case "endSession":
                         crearSesion("session_end");
@@ -279,8 +279,8 @@ namespace DBFuncs
                     XmlDocument doc2 = new XmlDocument();
                     string fileXML2 = "./Data/Socrates/actFingerPrint.xml";
                     doc2.Load(fileXML2);
-                    XmlNodeList xmldoc2restrictionCondition = doc2.GetElementsByTagName("SERIAL_NUMBER");
-                    serialNumber = xmldoc2restrictionCondition.Item(0).InnerText;
+                    XmlNodeList xmldocSerialNumber = doc2.GetElementsByTagName("SERIAL_NUMBER");
+                    serialNumber = xmldocSerialNumber.Item(0).InnerText;
                 }
                 else
                 {
@@ -383,7 +383,7 @@ namespace DBFuncs
 
                     string picture = "iVBORw0KGgoAAAANSUhEUgAAAHgAAABkCAYAAABNcPQyAAAABmJLR0QA/wD/AP+gvaeTAAAACXBIWXMAABA0AAAQNAG1XJ9WAAAAB3RJTUUH3QoYCho5X9Y1hQAADGVJREFUeNrtnXmQFNUdxz9vduVagcihghJP8D7ZBrEs3AYtz6hRNBZRLOOBlEGMIFDwwBEaPKKYKtFEtKJYZSIIiBJQwdCAkcj2EozgEREEikAAEZFDcHfn5Y/uld7e2ZnZne2ZnuV9q6Zmuuf169f96d+7369BS0tLS0tLKx8SzfXCDMsuBo4FugJdvO8EsMX32e5Is1oDLgygMeAi4Hrv0yOD60sAa4C3gLccaa7UgKMH9gzgIeA64Ogso9sMzAWedqS5QQPOL9hjgEeBu4GiJo7+IPAsMMmR5ncacG7BtgZGACOBIzM45Ftgq/cp8srjLkD7DI+dCDznSLNSAw4fbjfgbeD8FME+rilTgc8caR5M8aCc5wG8KM3DshQY4EjzGw04PLgXA3OAY5L8vRd4GnjZkebGTOPsM2V566r9B9cLoYYrJZ5SsEy4ZXnrJMG/Bq5zpLmmkADHCgTuHcDiJHArgeeBUxxpxhsCF6By34/3KdhVXrnsdRBFsZh4DugOvAQEm08nAcsNy/6FBty0cG8BXgZaJsmKz3akeb8jze0NjbfPlOWthVCjEEwgHk+AilUnlHKk+V9HmvcAFwBfBQ5rC8wxLLufBtw0cEuBV5IUJXOASxxpftnYuKv3HxgCfFNRuXSmV1Z9J5TqUPO/I83VQG/ADhxaDMwyLLu7Bpwd3OO8ilKwPJzoVXj2NTbunvF5bRSxUQLxqGu9gGCnINbRH86R5rfAFcALgSiOAuYZlv2zqAMujijcIzy4XQN/PeVIc3zWT3VRyWhQ28rHls1CejuV2KlidAqG9ZpH9xmWDTDY99dpwOvAldqCG657gZ6BffOAUdlG3GvS4oEIMULExGCEUIf+UetR6rQUhw4FlgX2XWFY9k0acMOs90ggaKWfAAMdaSayibt0ol2mlHgJpW4rH1P2T/9/SqjVQnBufcd6ljwACNbUJ3sDGxpwhhpO7T5lBfzGkeberB6cCYvPEoI3hRKjnHH95tQJoNQaFGcTj8dSQN7hWbJfPYC7NODMrLczbjekXzOzHeW5IL6wKyK2AHipfFzZs0lvRNXBNUCri4rMVNk0jjTnAR8Edj9iWHYbDTi9fk3tLsNKYGxWZa5llxYXt7BBLXfGlo2sL9yK+NXfI6ioFolrMog2GE8X3B4wDTiNbghsv+JIc11jIiqL28WGtXi8gg9QiRkl1dxeu1KVRIqZQjAgXdyOND/yKn2p0q4BB7LnjsAlwey5UVY7+f0e+4rFhyAGxcB0xvUbvyRuVqU7rorEG0rRy7CWdsvgNDMC21cZlt1CA65f11J7XHc37ihOxuoTf7dDqbV4jEoUrwL1yf4qzl/hWltGWiX7bxSCckUik6bPAsD/0LQDTA04NWC/3sl0DLbnhKXnGNbiaVXFLTcLxM3ArY407/k03vCat1LqVYEYelZ8Zos02fQu4B9priHvilL7rUdge2GqwL0nLu2eiFWbSolbBYm+IOZC4kpH9l+WTSISndu9GNuxd1hJcacHgSfTBF8IlKW4Bg3Yp2C35CaAs+IzW7Rs2fnnsYQ4KabUKcotp8sSJLqixBoB86tI3LlK9t/YFIlYObi00rCWjFCI13pPen/6irGXbUsRfFOaa9CAvQpWC6BjYPcst/9XtKNaCVDblOJrFVMVIsEDoiixtHzMZTvDSI8jy+YZlr2iWhVNwp3zVZ+2aMCZqQuBIUEVU7cWJcTuapXYdWS12Lgkbh7IZYISidhDsZiqMCx7kSPNGRkC7mBYdsv6pgkdzoA7B7YPVIzp914+E7Ry/KWrDcseBEzvNdE+WD7OnJsk2P/quZbNuhZdW3sC2y2j0KZ0pDlDwGAl+GvppCVXJQnSLoNr0YBxp7T6JbxsO+8ql+Z0hBomlJpdOmnJ5WnK3P2ONHdrwHUt5XtgX1QrLM7YftMUjBSKvxmW/UrvuH18PWncqjs6CrRGWiHNqYmYOg/okCjmS2Pi4skodXKaa9CAfQpWTHpF7WatHGN+4UjzupgQ1yBiVyCEleYaNGCf/h7Yvp6IasXYMnvPCe17U7svOtk1aMA+vRXYPs2w7B5Rhdx243cXU3vsOkHdIUQN2FfRWgOsKxQrTpK2jxozAf9wsuBkVjzUsOxWUbtp3th1cB7W3Cg+hVEDHOwS7Ab8NoL3bSy1l59WA7OjCFhE0DreBvwLvHYBJ0dlIbZh2ScCX1B7rdSLjjTv1RacmUZTe2XfUYAVofQ9HYC7H3gkqhWFyAF2pPkZ7mpCv+43LPvuCFjvaODGwO4pjjS3asAN0yPU7bp83rDssjzCvRaYFNi9nfSzPjTgJFa8BRiEu6qhRkcAsw3LPjcPcPsCrwXuVyVwsyPNPRpw4yDPAcYFdncAPjQs+4Ycwr0LeJ+6Q4NDHGkuI+KKvI8Ow7JfAwYGditAOtKcHOJ5Y8DvcX1wkaTcHU4BqBB8dNwFLEryYE4yLHuJYdm9QoB7Ce6U2GRwXwcepkBUEF52vOWZz6To9HgDGONI86ssz3Mm8BjJ1xkpXMdrExxpKg04HND3AlO9CldQ1bgLtGv8Tm7IMM4eHPJv2aeeXG0/MMiR5mwKTIXo6a4vMA3XhUIqfQJ8yiEvd0FPd11wHaGli2cV7vrkjylAFaSvSi/LvttrLx8b0mk2ABL4SyFlyc0CsA90Ca5HgAdxuzSbQtuAJ3D9U/5IgatZ+Iv2LPpSX1n68wZGsZZD/i2/xF1lsSkbV00acF1IHYFTgVN830d7tdeE96nvN8AfHWku9eK6ANdTXVdSe3zfApQ70vzcl475wNXe5g5cH5UbvG//77WFkHWLPMFsBVyDuyr+DA9o+yyj/Qw4z5HpF3qnSNcNwJsZBv8ecIByYIX3oGw9rAF7TZJxXjbaNoRT3O9I8/lGpq018DlwQhbn34zr+nAmsDAKZbjIIdxBwHNk5sS7sfoGOLUxqwsMy7bI0uFLQLu9Mn0msChfsEWO4P4ZuDODoLtwJ96tA9ZzaJ6x8Doggp+2XlPGfx1POdJ8uIHp6w6spvZA/gJgMnAirivhmu+Tvd8N0Xce7D/kuj0tcgD3Mur2JYP7XoT5uJ5jvwDWNWZajmHZrwK3+3b9CJzhSHN9A+J4F9fpaI0OAGc60vy6nvAdcF0tGr7PcRmcqgp4HIjn6nU+uVg+msy/5DO4fbpNMc9qDHATUOOIrAXuIPyADOHeGIAL8Hh9cOEnL7SL/A+uYdldvHhuBi4neXdqsZfjdAKGFLwFG5bdE6gI7B7iSPNPTXyeR6nr37KvI80P0hzXxqtY+dvN63AdjR/IIj1HeS2EW4D+9cBudIUwg/P/9Dvs4cJfBba/Al4M4TxPUnfh1xTDstM9wDJJp8iwbOB6Fr7LkebLjjSvwu1KHQ38EAg23rDslk0N1g83F4AvDGxPC6Ps8XqcgjXgUuC2NE224KD924405zdx2r51pPkE8Etfpwy4758YGIbV5hNwRYjnmg78K7DvsRROQqd65XWNfgCGhZU4R5rvUXf1w+/CLoNDA2xY9knUHQD4d4g3UFF3BsZx1PVei2HZA7yKUK2HIQevs5sS2D7Ha2WEYr1hW/CZwV4er/ZJiJCXUrercaRh2V19N6PEq8UH6wahT391pPkhbtemX9cWpAVTt285V6vfR3pt4RqVUHs+8zjg+MAxD+TQ9dGsJHWFsB6oUAGXBLZzMvTmzcuaGth9h2HZFxqWfXqSbHyuI813cti55AS2zzcsuygMuGFbcJt8APY0EdgZaO9Poe58rv24kwVyqZWB2nQJcHoY5W/YgEvyBdjrIQsuCLvU63Twa3JDX4fXBGnbA/wnV9l0LgHvzbGlvIDbS1Wf1uJObM+Hgs25boUIOJ9ZNN7A/4gUQYbmcbw26AKxc3Ow4JzPb3KkuYDkfqfneB0P+VLwPcSdNODGazi1F5TvJwc9SGm0szlYcJsoAPa89/gHOCxHmps04OwV9Babz/lJ43Gn0KzFdcGQb/2Q5l4VBOB9abLsXFrxDq9tPDQik9mDQCvDOlGYMzqCzaK2eb6pz2T7cssm1BG5AhymBe+JEuAIwc1p8XXYAI6YmoUF79WA818GawuOhgWHlkUXa8DN04JrRpm0BRc44JpxX10GR0vB2S67mkMW3d6w7GM1W8Bd4+TXtuYAuCMRfO1MRLS9EAHv1dwyVlYWnKoczmUlSyskwFGpZGnVr9CmFIe9urCVZpdRFntA3wUtLS0tLS0tLS0tLS0trez1f0WcL5DrQQe/AAAAAElFTkSuQmCC";
                     SQLiteCommand cmdID;
-                    string respSQLiteID, respaInsert;
+                    string respSQLiteID, sqlInsert;
                     string sqlID = "SELECT id FROM members WHERE id=@p0";
                     log.writeToLog("sqlID\n" + sqlID);
                     cmdID = createCommand(sqlID, dbConn, id);
@@ -396,9 +396,9 @@ namespace DBFuncs
                     if (respSQLiteID == "")
                     {
                         log.writeToLog("El usuario "+id+" no existe en local. Inserto sus datos...");
-                        respaInsert = "INSERT OR IGNORE INTO members (id, fingerprint, users_types, name, serial_number, picture)" +
+                        sqlInsert = "INSERT OR IGNORE INTO members (id, fingerprint, users_types, name, serial_number, picture)" +
                             " VALUES (@p0, @p1, @p2, @p3, @p4, @p5)";
-                        execQuery(respaInsert, id, biometria, tipoUser, nombre, serialNumber, picture);
+                        execQuery(sqlInsert, id, biometria, tipoUser, nombre, serialNumber, picture);
                     }
                     else
                     {
@@ -485,8 +485,8 @@ namespace DBFuncs
                         }
                     }
 
-                    DateTime ddd = DateTime.Now;
-                    string fecha = ddd.ToString("yyyy-MM-dd HH:mm:ss");
+                    DateTime now = DateTime.Now;
+                    string fecha = now.ToString("yyyy-MM-dd HH:mm:ss");
 
                     //SERIAL_NUMBER
                     XmlDocument doc = new XmlDocument();
@@ -877,8 +877,8 @@ namespace DBFuncs
                     }
                     /* FIN: PARA LOS BLOQUES */
                     //Tenemos que borrar la sesión inicial
-                    string dxxerte = "DELETE FROM aulasPS WHERE aula_id=@p0";
-                    execQuery(dxxerte, aulaID);
+                    string sqlDeleteAula = "DELETE FROM aulasPS WHERE aula_id=@p0";
+                    execQuery(sqlDeleteAula, aulaID);
                 } else
                 {
                     //Una vez recibido un evento actualizamos el status de la sesión
@@ -1188,9 +1188,9 @@ namespace DBFuncs
                 {
                     LOG.sendLog(sim_id, hwidSock, "Sesión no borrada por error: " + ssnid + "; " + e.Message, fileContents, now.ToString(), "proSimBatch");
                 }
-                catch (Exception fexg)
+                catch (Exception ex)
                 {
-                    LOG.sendLog(sim_id, hwidSock, "ERROR changeStatus sesión " + ssnid + ": " + fexg.Message + "\n" + fexg.StackTrace, fileContents, now.ToString(), "proSimBatch");
+                    LOG.sendLog(sim_id, hwidSock, "ERROR changeStatus sesión " + ssnid + ": " + ex.Message + "\n" + ex.StackTrace, fileContents, now.ToString(), "proSimBatch");
                 }
             }
             return 0;
@@ -1489,9 +1489,9 @@ namespace DBFuncs
                 //Escribimos el fichero
                 string pathResponse = @"./Data/Socrates/checkActiveUserResponse.xml";
                 log.writeToLog("Creo el fichero " + pathResponse + "\n\n" + strResponse);
-                StreamWriter swwswswsws = File.CreateText(pathResponse);
-                swwswswsws.WriteLine(strResponse);
-                swwswswsws.Close();
+                StreamWriter sw = File.CreateText(pathResponse);
+                sw.WriteLine(strResponse);
+                sw.Close();
             }
             catch (Exception e)
             {
@@ -1562,9 +1562,9 @@ namespace DBFuncs
                 string strResponse = "<?xml version=\"1.0\" encoding=\"utf-8\"?><LOGOUT_REQUEST><RETURN_CODE>0</RETURN_CODE><RETURN_MESSAGE>logout realizado correctamente</RETURN_MESSAGE></LOGOUT_REQUEST>";
                 //Escribimos el fichero
                 string pathResponse = @"./Data/Socrates/logoutUserActiveResponse.xml";
-                StreamWriter swwswswsww = File.CreateText(pathResponse);
-                swwswswsww.WriteLine(strResponse);
-                swwswswsww.Close();
+                StreamWriter sw = File.CreateText(pathResponse);
+                sw.WriteLine(strResponse);
+                sw.Close();
             }
             catch (Exception e)
             {
