@@ -937,10 +937,10 @@ namespace DBFuncs
             {
                 string aulaIDNext = "";
                 string exerciceBlockNext = "";
-                string idAulaDel = "";
+                string nextAulaID = "";
                 string xmlNext = "";
 
-                List<bloqueAula> idAulasDel = new List<bloqueAula>();
+                List<bloqueAula> bloquesDel = new List<bloqueAula>();
                 string sql2 = "SELECT id_bloque FROM aulasPS group by id_bloque";
                 SQLiteCommand myCommand2 = new SQLiteCommand(sql2, dbConn);
                 SQLiteDataReader myReader2 = myCommand2.ExecuteReader();
@@ -961,8 +961,8 @@ namespace DBFuncs
 
                     while (myReader3.Read())
                     {
-                        string myReader = Convert.ToString(myReader3[0]);
-                        switch (myReader)
+                        string statusReader = Convert.ToString(myReader3[0]);
+                        switch (statusReader)
                         {
                             case "0":
                                 valorUno = "S";
@@ -979,25 +979,25 @@ namespace DBFuncs
                     if (valorDos == "N" && valorTres == "S" && valorUno == "N")
                     {
                         bloqueAula bloque = new bloqueAula();
-                        bloque.idAulaDel = idBloque;
-                        idAulasDel.Add(bloque);
+                        bloque.idBloque = idBloque;
+                        bloquesDel.Add(bloque);
                     }
                     else if (valorDos == "S" && valorTres == "N")
                     {
                         bloqueAula bloque = new bloqueAula();
-                        bloque.idAulaDel = idBloque;
-                        idAulasDel.Add(bloque);
+                        bloque.idBloque = idBloque;
+                        bloquesDel.Add(bloque);
                     }
                     else if (valorDos == "N" && valorTres == "N")
                     {
                         bloqueAula bloque = new bloqueAula();
-                        bloque.idAulaDel = idBloque;
-                        idAulasDel.Add(bloque);
+                        bloque.idBloque = idBloque;
+                        bloquesDel.Add(bloque);
                     }else if (valorDos == "S" && valorTres == "S")
                     {
                         bloqueAula bloque = new bloqueAula();
-                        bloque.idAulaDel = idBloque;
-                        idAulasDel.Add(bloque);
+                        bloque.idBloque = idBloque;
+                        bloquesDel.Add(bloque);
                     }
 
                     else if (valorDos == "N" && valorTres == "S" && valorUno == "S")
@@ -1010,27 +1010,27 @@ namespace DBFuncs
                 }
 
                 //Recorremos los aulasPS a borrar
-                for (int i = 0; i < idAulasDel.Count; i++)
+                for (int i = 0; i < bloquesDel.Count; i++)
                 {
                     string sqlUpdate = "SELECT aula_id, status, serial_number, xml, hwid, exercice_block FROM aulasPS WHERE id_bloque=@p0";
-                    SQLiteCommand myCommandUpdate = createCommand(sqlUpdate, dbConn, idAulasDel[i].idAulaDel);
+                    SQLiteCommand myCommandUpdate = createCommand(sqlUpdate, dbConn, bloquesDel[i].idBloque);
                     SQLiteDataReader myReaderUpdate = myCommandUpdate.ExecuteReader();
 
                     while (myReaderUpdate.Read())
                     {
                         string aulaIDList = Convert.ToString(myReaderUpdate[0]);
-                        string cancelar = Convert.ToString(myReaderUpdate[1]);
+                        string statusList = Convert.ToString(myReaderUpdate[1]);
                         string serialNumberList = Convert.ToString(myReaderUpdate[2]);
-                        string xmList = Convert.ToString(myReaderUpdate[3]);
+                        string xmlList = Convert.ToString(myReaderUpdate[3]);
                         string hwidList = Convert.ToString(myReaderUpdate[4]);
                         string exerciceBlockList = Convert.ToString(myReaderUpdate[5]);
 
-                        if (cancelar != "2")
+                        if (statusList != "2")
                         {
                             //Cancelamos la simulación enviando a Prosimulador el XML guardado del aula
 
-                            log.writeToLog("[006] Cambio el estado del aula " + aulaIDList + "\n" + xmList);
-                            changeStatus(xmList);
+                            log.writeToLog("[006] Cambio el estado del aula " + aulaIDList + "\n" + xmlList);
+                            changeStatus(xmlList);
 
                             //Comprobamos si existe la sesión de Socrates en nuestra base de datos
                             //Se realizan tres comprobaciones: Si existe la sesión en nuestra tabla de la base de datos, si existe una conexión a Internet o si no existe una conexión a Internet.
@@ -1073,9 +1073,9 @@ namespace DBFuncs
                         }
                     }
 
-                    log.writeToLog("[010] Elimino las aulas del bloque " + idAulasDel[i].idAulaDel);
+                    log.writeToLog("[010] Elimino las aulas del bloque " + bloquesDel[i].idBloque);
                     string sqlDelete = "DELETE FROM aulasPS WHERE id_bloque=@p0";
-                    execQuery(sqlDelete, idAulasDel[i].idAulaDel);
+                    execQuery(sqlDelete, bloquesDel[i].idBloque);
                 }
 
                 log.writeToLog("El idBloque que he recuperado es... " + idBloqueNext);
@@ -1096,7 +1096,7 @@ namespace DBFuncs
                     {
                         aulaIDNext = aulaIDListJunction;
                         exerciceBlockNext = exerciceBlockListJunction;
-                        idAulaDel = nextAulaListJunction;
+                        nextAulaID = nextAulaListJunction;
                         xmlNext = xmlOriginalJunction;
                     }
                 }
@@ -1105,7 +1105,7 @@ namespace DBFuncs
                 {
                     //Recuperar exercice_block del nextAula y construir el xml
                     string sqlNextEB = "SELECT exercice_block FROM aulasPS WHERE aula_id=@p0";
-                    SQLiteCommand myCommandNextEB = createCommand(sqlNextEB, dbConn, idAulaDel);
+                    SQLiteCommand myCommandNextEB = createCommand(sqlNextEB, dbConn, nextAulaID);
                     SQLiteDataReader myReaderNextEB = myCommandNextEB.ExecuteReader();
                     string nextAulaXML = "";
                     while (myReaderNextEB.Read())
@@ -1785,7 +1785,7 @@ namespace DBFuncs
         //Clases complementarias
         public class bloqueAula
         {
-            public string idAulaDel { get; set; }
+            public string idBloque { get; set; }
         }
     }
 }
