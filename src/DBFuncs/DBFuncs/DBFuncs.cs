@@ -263,7 +263,7 @@ namespace DBFuncs
             SQLiteCommand command = new SQLiteCommand(sqlCommand, connection);
             for (int i = 0; i < values.Length; i++)
             {
-                command.Parameters.AddWithValue("@p" + i, values[i] ?? (object)"");
+                command.Parameters.AddWithValue("@p" + i, values[i] ?? "");
             }
             return command;
         }
@@ -299,8 +299,7 @@ namespace DBFuncs
                     //CONSUMIMOS EL SERVICIO WebService recDataMembers
                     String sstm = "<?xml version=\"1.0\"?><xsl:stylesheet version=\"1.0\" xmlns:xsl=\"http://www.w3.org/1999/XSL/Transform\"><xsl:template match=\"*\"><SOAP-ENV:Envelope SOAP-ENV:encodingStyle=\"http://schemas.xmlsoap.org/soap/encoding/\" xmlns:SOAP-ENV=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:SOAP-ENC=\"http://schemas.xmlsoap.org/soap/encoding/\"><SOAP-ENV:Body><ns2095:recDataMembers xmlns:ns2095=\"http://tempuri.org\"><__numeric_0><TABLE xsi:type=\"xsd:string\">"+table+"</TABLE><SERIAL_NUMBER xsi:type=\"xsd:string\">"+serialNumber+"</SERIAL_NUMBER></__numeric_0></ns2095:recDataMembers></SOAP-ENV:Body></SOAP-ENV:Envelope></xsl:template></xsl:stylesheet>";
                     log.writeToLog("sstm\n" + sstm);
-                    string respWSMembers = string.Empty;
-                    respWSMembers = performSOAPOperation(sstm, "recDataMembers", "http://central-server.example/ws/DBFuncs.php");
+                    string respWSMembers = performSOAPOperation(sstm, "recDataMembers", "http://central-server.example/ws/DBFuncs.php");
                     log.writeToLog("respWSMembers\n" + respWSMembers);
 
                     insertMembersProd(respWSMembers, serialNumber);
@@ -661,9 +660,7 @@ namespace DBFuncs
                                     string[] paths = Directory.GetFiles(pathTemp);
                                     foreach (string fileNames in paths)
                                     {
-                                        string strng = fileNames;
-                                        char[] charc = { '_' };
-                                        string[] words = strng.Split(charc);
+                                        string[] words = fileNames.Split('_');
                                         file = "";
                                         if (words[1] == sessionID)
                                         {
@@ -747,7 +744,6 @@ namespace DBFuncs
                     }
 
                     var fecha = DateTime.Now;
-                    var fechaTelemetria = fecha.ToString("yyyy-MM-dd HH:mm:ss");
 
                     for (var i = 0; i < aulaID.Length; i++)
                     {
@@ -760,8 +756,7 @@ namespace DBFuncs
                         }
 
                         //STATUS 0 = aula pendiente y 1 = aula seleccionada por el instructor
-                        int x = i + 1;
-                        string position = x.ToString();
+                        string position = (i + 1).ToString();
                         string sqlInsert = "INSERT OR IGNORE INTO aulasPS (aula_id, exercice_block, next_aula, status, posicion, id_bloque, serial_number, hwid, xml, xmlOriginal)" +
                        " VALUES (@p0, @p1, @p2, 0, @p3, @p4, @p5, @p6, @p7, @p8)";
 
@@ -1509,9 +1504,6 @@ namespace DBFuncs
                 execQuery(sql);
                 //Borramos las sesiones previas
                 log.writeToLog("Comprobamos si hay sesiones previas");
-                var now = DateTime.Now;
-                var oneHourBefore = now.AddHours(-1);
-                var startDate = oneHourBefore.ToString("yyyy-MM-dd HH:mm:ss");
                 string sqlDelete = "DELETE FROM \"active_user\"";
                 log.writeToLog("sql: " + sqlDelete);
                 execQuery(sqlDelete);
