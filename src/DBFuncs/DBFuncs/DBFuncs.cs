@@ -287,7 +287,11 @@ namespace DBFuncs
                     //El SERIAL_NUMBER está dentro de la tabla sessions
                     string sql = "SELECT * FROM sessions";
                     SQLiteCommand myCommand = new SQLiteCommand(sql, dbConn);
-                    for (SQLiteDataReader myReader = myCommand.ExecuteReader(); myReader.Read() && (serialNumber == ""); serialNumber = Convert.ToString(myReader[6])) ;
+                    SQLiteDataReader myReader = myCommand.ExecuteReader();
+                    while (myReader.Read() && serialNumber == "")
+                    {
+                        serialNumber = Convert.ToString(myReader[6]);
+                    }
                 }
 
                 if (serialNumber != "")
