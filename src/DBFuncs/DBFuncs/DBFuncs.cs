@@ -954,9 +954,9 @@ namespace DBFuncs
                     SQLiteCommand myCommand3 = createCommand(sql3, dbConn, idBloque);
                     SQLiteDataReader myReader3 = myCommand3.ExecuteReader();
 
-                    string valorUno = "N";
-                    string valorDos = "N";
-                    string valorTres = "N";
+                    string status0 = "N";
+                    string status1 = "N";
+                    string status2 = "N";
 
                     while (myReader3.Read())
                     {
@@ -964,42 +964,42 @@ namespace DBFuncs
                         switch (statusReader)
                         {
                             case "0":
-                                valorUno = "S";
+                                status0 = "S";
                                 break;
                             case "1":
-                                valorDos = "S";
+                                status1 = "S";
                                 break;
                             case "2":
-                                valorTres = "S";
+                                status2 = "S";
                                 break;
                         }
                     }
 
-                    if (valorDos == "N" && valorTres == "S" && valorUno == "N")
+                    if (status1 == "N" && status2 == "S" && status0 == "N")
                     {
                         bloqueAula bloque = new bloqueAula();
                         bloque.idBloque = idBloque;
                         bloquesDel.Add(bloque);
                     }
-                    else if (valorDos == "S" && valorTres == "N")
+                    else if (status1 == "S" && status2 == "N")
                     {
                         bloqueAula bloque = new bloqueAula();
                         bloque.idBloque = idBloque;
                         bloquesDel.Add(bloque);
                     }
-                    else if (valorDos == "N" && valorTres == "N")
+                    else if (status1 == "N" && status2 == "N")
                     {
                         bloqueAula bloque = new bloqueAula();
                         bloque.idBloque = idBloque;
                         bloquesDel.Add(bloque);
-                    }else if (valorDos == "S" && valorTres == "S")
+                    }else if (status1 == "S" && status2 == "S")
                     {
                         bloqueAula bloque = new bloqueAula();
                         bloque.idBloque = idBloque;
                         bloquesDel.Add(bloque);
                     }
 
-                    else if (valorDos == "N" && valorTres == "S" && valorUno == "S")
+                    else if (status1 == "N" && status2 == "S" && status0 == "S")
                     {
                         //Recoger la info del bloque next
                         idBloqueNext = Convert.ToUInt16(idBloque);
