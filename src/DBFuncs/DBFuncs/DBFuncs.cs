@@ -6,6 +6,7 @@ using System.Text;
 using System.Data.SQLite;
 using System.Net;
 using System.IO;
+using System.Security;
 using System.Xml.Schema;
 using SMKCOM;
 using ProSimuladorDLL;
@@ -252,6 +253,7 @@ namespace DBFuncs
             catch (SQLiteException e)
             {
                 Console.WriteLine(e.Message + "\n" + e.StackTrace);
+                throw;
             }
         }
 
@@ -566,6 +568,7 @@ namespace DBFuncs
             catch (Exception e)
             {
                 log.writeToLog("[crearSesion] [ERROR] " + e.Message + " - " + e.StackTrace);
+                return "";
             }
             log.writeToLog("[crearSesion] [END]");
             return min.ToString();
@@ -1099,7 +1102,7 @@ namespace DBFuncs
                         xmlNext = xmlOriginalJunction;
                     }
                 }
-                StreamWriter sw = File.CreateText(@"./Data/Prosimulador/nextAulaPSResponse.xml");
+                using StreamWriter sw = File.CreateText(@"./Data/Prosimulador/nextAulaPSResponse.xml");
                 if (aulaIDNext != "")
                 {
                     //Recuperar exercice_block del nextAula y construir el xml
@@ -1699,7 +1702,7 @@ namespace DBFuncs
                 string timeStamp = args[5].Length > 0 ? args[5] : "";
                 string sessionLog = args[6].Length > 0 ? args[6] : "";
 
-                string responseWS = "<?xml version=\"1.0\"?><SOAP-ENV:Envelope SOAP-ENV:encodingStyle=\"http://schemas.xmlsoap.org/soap/encoding/\" xmlns:SOAP-ENV=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:SOAP-ENC=\"http://schemas.xmlsoap.org/soap/encoding/\"><SOAP-ENV:Body><ns9968:getLog xmlns:ns9968=\"http://tempuri.org\"><__numeric_0><serialNumber xsi:type=\"xsd:string\">"+serialNumber+"</serialNumber><hwid xsi:type=\"xsd:string\">"+hwid+"</hwid><title xsi:type=\"xsd:string\">"+title.Replace("~"," ")+"</title><message xsi:type=\"xsd:string\"><![CDATA["+message.Replace("~"," ")+"]]></message><timeStamp xsi:type=\"xsd:string\">"+timeStamp.Replace("~"," ")+"</timeStamp><tag xsi:type=\"xsd:string\">"+sessionLog.Replace("~"," ")+"</tag></__numeric_0></ns9968:getLog></SOAP-ENV:Body></SOAP-ENV:Envelope>";
+                string responseWS = "<?xml version=\"1.0\"?><SOAP-ENV:Envelope SOAP-ENV:encodingStyle=\"http://schemas.xmlsoap.org/soap/encoding/\" xmlns:SOAP-ENV=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:SOAP-ENC=\"http://schemas.xmlsoap.org/soap/encoding/\"><SOAP-ENV:Body><ns9968:getLog xmlns:ns9968=\"http://tempuri.org\"><__numeric_0><serialNumber xsi:type=\"xsd:string\">"+SecurityElement.Escape(serialNumber)+"</serialNumber><hwid xsi:type=\"xsd:string\">"+SecurityElement.Escape(hwid)+"</hwid><title xsi:type=\"xsd:string\">"+SecurityElement.Escape(title.Replace("~"," "))+"</title><message xsi:type=\"xsd:string\"><![CDATA["+message.Replace("~"," ").Replace("]]>", "]]]]><![CDATA[>")+"]]></message><timeStamp xsi:type=\"xsd:string\">"+SecurityElement.Escape(timeStamp.Replace("~"," "))+"</timeStamp><tag xsi:type=\"xsd:string\">"+SecurityElement.Escape(sessionLog.Replace("~"," "))+"</tag></__numeric_0></ns9968:getLog></SOAP-ENV:Body></SOAP-ENV:Envelope>";
                 string sqlInsert = @"INSERT OR IGNORE INTO logs (xml) VALUES (@p0)";
                 log.writeToLog("SQL: " + sqlInsert + "\n" + responseWS);
                 execQuery(sqlInsert, responseWS);
@@ -1776,6 +1779,10 @@ namespace DBFuncs
             catch (Exception e)
             {
                 log.writeToLog("Error sendLogsToSFMLauncher: " + e.Message + "\n" + e.StackTrace);
+            }
+            finally
+            {
+                dbConnLauncher.Close();
             }
         }
         //Clases complementarias
