@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net.Http;
+using System.Security;
 using System.Text;
 
 //Log de los comandos de DBFuncs y envío de trazas al servidor de logs.
@@ -56,7 +57,7 @@ namespace SMKCOM
          */
         public static void sendLog(string serialNumber, string hwid, string title, string message, string timeStamp, string tag)
         {
-            string xmlLog = "<?xml version=\"1.0\"?><SOAP-ENV:Envelope SOAP-ENV:encodingStyle=\"http://schemas.xmlsoap.org/soap/encoding/\" xmlns:SOAP-ENV=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:SOAP-ENC=\"http://schemas.xmlsoap.org/soap/encoding/\"><SOAP-ENV:Body><ns9968:getLog xmlns:ns9968=\"http://tempuri.org\"><__numeric_0><serialNumber xsi:type=\"xsd:string\">" + serialNumber + "</serialNumber><hwid xsi:type=\"xsd:string\">" + hwid + "</hwid><title xsi:type=\"xsd:string\">" + title + "</title><message xsi:type=\"xsd:string\"><![CDATA[" + message + "]]></message><timeStamp xsi:type=\"xsd:string\">" + timeStamp + "</timeStamp><tag xsi:type=\"xsd:string\">" + tag + "</tag></__numeric_0></ns9968:getLog></SOAP-ENV:Body></SOAP-ENV:Envelope>";
+            string xmlLog = "<?xml version=\"1.0\"?><SOAP-ENV:Envelope SOAP-ENV:encodingStyle=\"http://schemas.xmlsoap.org/soap/encoding/\" xmlns:SOAP-ENV=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:SOAP-ENC=\"http://schemas.xmlsoap.org/soap/encoding/\"><SOAP-ENV:Body><ns9968:getLog xmlns:ns9968=\"http://tempuri.org\"><__numeric_0><serialNumber xsi:type=\"xsd:string\">" + SecurityElement.Escape(serialNumber) + "</serialNumber><hwid xsi:type=\"xsd:string\">" + SecurityElement.Escape(hwid) + "</hwid><title xsi:type=\"xsd:string\">" + SecurityElement.Escape(title) + "</title><message xsi:type=\"xsd:string\"><![CDATA[" + message.Replace("]]>", "]]]]><![CDATA[>") + "]]></message><timeStamp xsi:type=\"xsd:string\">" + SecurityElement.Escape(timeStamp) + "</timeStamp><tag xsi:type=\"xsd:string\">" + SecurityElement.Escape(tag) + "</tag></__numeric_0></ns9968:getLog></SOAP-ENV:Body></SOAP-ENV:Envelope>";
             try
             {
                 using (HttpClient client = new HttpClient())
